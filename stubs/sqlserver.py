@@ -9,6 +9,7 @@ port, login, password = int(sys.argv[1]), sys.argv[2], sys.argv[3]
 databases = ["master", "model", "msdb", "tempdb"] + sys.argv[4:]
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # SQL_Latin1_General_CP1_CI_AS
 VERSION = (16, 0, 1000)
+VERSION_BYTES = bytes(VERSION[:2]) + VERSION[2].to_bytes(2, "big")  # major, minor, build (big-endian)
 
 
 def b_varchar(s):
@@ -23,10 +24,9 @@ def done(status=0, count=0):
     return struct.pack("<BHHQ", 0xFD, status, 0xC1, count)
 
 
-def error(message):
+def error(message, number=50000, level=16):
     """An ERROR token then DONE with its error bit, as a server refuses a login or a query."""
-    number, state, level = (18456, 1, 14) if message.startswith("Login failed") else (50000, 1, 16)
-    return token(0xAA, struct.pack("<IBBH", number, state, level, len(message)) + message.encode("utf-16-le")
+    return token(0xAA, struct.pack("<IBBH", number, 1, level, len(message)) + message.encode("utf-16-le")
                  + b_varchar("sqlserver.py") + b_varchar("") + struct.pack("<I", 1)) + done(2)
 
 
@@ -53,7 +53,7 @@ def results(sets):
 
 
 def prelogin():
-    options = [(0, bytes(VERSION[:2]) + VERSION[2].to_bytes(2, "big") + b"\0\0"),
+    options = [(0, VERSION_BYTES + b"\0\0"),
                (1, b"\x02"), (2, b"\x00"), (3, b""), (4, b"\x00")]  # ENCRYPTION 2: not supported
     head, data = b"", b""
     for kind, value in options:
@@ -73,12 +73,11 @@ def login7(body):
     # A Windows login (OptionFlags2 0x80) carries an SSPI token in place of a user and password; the
     # token is not checked, since only a user signed in to the realm of stubs/kerberos.sh gets one.
     if not (struct.unpack_from("<H", body, 80)[0] if body[25] & 0x80 else (user, given) == (login, password)):
-        return error("Login failed for user '%s'." % user), False
+        return error("Login failed for user '%s'." % user, 18456, 14), False
     change = lambda kind, new, old: token(0xE3, bytes([kind]) + b_varchar(new) + b_varchar(old))
     return (change(1, "master", "master") + change(2, "us_english", "") + change(4, "4096", "4096")
             + token(0xE3, b"\x07\x05" + COLLATION + b"\x00")
-            + token(0xAD, b"\x01\x74\x00\x00\x04" + b_varchar("sqlserver.py")
-                    + bytes(VERSION[:2]) + VERSION[2].to_bytes(2, "big"))
+            + token(0xAD, b"\x01\x74\x00\x00\x04" + b_varchar("sqlserver.py") + VERSION_BYTES)
             + done()), True
 
 
