@@ -133,9 +133,10 @@ namespace ScriptAllDBs
             // and working directory, not through file associations.
             p.StartInfo.FileName = "ScriptDB.exe";
 
-            // Shell execute must be off for output and error redirection to be allowed.
+            // Shell execute must be off for output redirection to be allowed. Standard error stays
+            // this program's own: nothing reads it here, and a full pipe would block ScriptDB.
             p.StartInfo.UseShellExecute = false;
-            p.StartInfo.RedirectStandardError = true;
+            p.StartInfo.RedirectStandardError = false;
             p.StartInfo.RedirectStandardOutput = true;
 
             // The list is read only when the reader is open and has rows; an empty server runs

@@ -9,6 +9,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ScriptAllDBs.Tests
@@ -123,6 +124,32 @@ namespace ScriptAllDBs.Tests
             string output = RunWithServer(port, root, "127.0.0.1," + port, "sa", "secret");
 
             AssertScriptedEachUserDatabase(output, root, "127.0.0.1," + port);
+        }
+
+        /// <summary>
+        /// A ScriptDB.exe that writes more than a pipe holds to its error stream, as on a failing
+        /// database, is still run for each database; the working directory's is found first.
+        /// </summary>
+        [Fact(Timeout = 60000)]
+        public async Task ScriptDBErrorOutputDoesNotBlockTheRun()
+        {
+            int port = 14336;
+            string root = Directory.CreateTempSubdirectory().FullName;
+            string noisy = Path.Combine(root, "ScriptDB.exe");
+            File.WriteAllText(noisy, "#!/bin/sh\nhead -c 70000 /dev/zero >&2\nexec \"" +
+                Path.Combine(Stubs, "ScriptDB.exe") + "\" \"$@\"\n");
+            File.SetUnixFileMode(noisy, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            string home = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(root);
+            try
+            {
+                string output = await Task.Run(() => RunWithServer(port, root, "127.0.0.1," + port, "sa", "secret"));
+                AssertScriptedEachUserDatabase(output, root, "127.0.0.1," + port);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(home);
+            }
         }
 
         [Fact]
