@@ -52,13 +52,13 @@ namespace ScriptAllDBs
 
             conn.ServerInstance = server;
 
-            Microsoft.SqlServer.Management.Smo.Server sMOServer = new Microsoft.SqlServer.Management.Smo.Server(conn);
+            Microsoft.SqlServer.Management.Smo.Server smoServer = new Microsoft.SqlServer.Management.Smo.Server(conn);
 
             try
             {
                 // Initialize forces a round trip, so a bad server name or login fails here before
                 // any folder or process work.
-                sMOServer.Initialize();
+                smoServer.Initialize();
             }
             catch
             {
